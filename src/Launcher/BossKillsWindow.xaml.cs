@@ -16,7 +16,7 @@ namespace Launcher
     {
         private readonly HttpClient _http = new HttpClient();
         private readonly string _activeLogin;
-        private const string ApiBase = "http://203.0.113.10:8080";
+        private static string ApiBase => ServerSettings.ApiBase;
 
         public BossKillsWindow(string activeLogin)
         {
@@ -272,7 +272,7 @@ namespace Launcher
             public bool IsRandom { get; set; }
         }
 
-        private class ApiCharacter
+        internal class ApiCharacter
         {
             public int pcNo { get; set; }
             public string name { get; set; } = "";

@@ -9,7 +9,7 @@ namespace Launcher
 {
     public partial class ChangePasswordWindow : Window
     {
-        private const string ApiBase = "http://203.0.113.10:8080";
+        private static string ApiBase => ServerSettings.ApiBase;
         private static readonly HttpClient _http = new HttpClient { Timeout = TimeSpan.FromSeconds(10) };
         private bool _busy;
 

@@ -16,7 +16,7 @@ namespace Launcher;
 
 public partial class ShopWindow : Window
 {
-    private const string ApiBase = "http://203.0.113.10:8080";
+    private static string ApiBase => ServerSettings.ApiBase;
 
     public class ShopChar
     {

@@ -12,7 +12,7 @@ namespace Launcher
 {
     public class TopItemViewModel : INotifyPropertyChanged
     {
-        private const string ApiUrl = "http://203.0.113.10:8080/Top/Item/";
+        private static string ApiUrl => ServerSettings.ApiBase + "/Top/Item/";
         private static readonly HttpClient _http = new HttpClient
         {
             Timeout = TimeSpan.FromSeconds(10)

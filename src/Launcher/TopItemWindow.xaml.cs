@@ -1,7 +1,6 @@
 using System;
 using System.Net.Http;
 using System.Text.Json;
-using System.Text.Json.Serialization;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
@@ -9,15 +8,6 @@ using System.Windows.Input;
 using YourApp.UI;   // AppMessage
 
 namespace Launcher;
-
-public class TopItemDto
-{
-    [JsonPropertyName("type")]      public int    Type     { get; set; }
-    [JsonPropertyName("enhance")]   public int    Enhance  { get; set; }
-    [JsonPropertyName("typeName")]  public string TypeName { get; set; } = "";
-    [JsonPropertyName("character")] public string Character{ get; set; } = "";
-    [JsonPropertyName("itemName")]  public string ItemName { get; set; } = "";
-}
 
 public partial class TopItemWindow : Window
 {

@@ -23,7 +23,7 @@ namespace Launcher
         /// TaskCanceledException, so the footer shows "Cancelled" rather than "Error".
         /// </summary>
         private static readonly HttpClient _http = new HttpClient { Timeout = TimeSpan.FromSeconds(15) };
-        private const string ApiUrl = "http://203.0.113.10:8080/Top/Level/";
+        private static string ApiUrl => ServerSettings.ApiBase + "/Top/Level/";
         private static readonly JsonSerializerOptions _json = new JsonSerializerOptions
         {
             PropertyNameCaseInsensitive = true
