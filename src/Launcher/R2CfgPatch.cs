@@ -42,7 +42,7 @@ namespace Launcher
             if (_values.TryGetValue(key, out var old) && old == value) return;
 
             _values[key] = value;
-            if (!_dirty.Exists(k => k.Equals(key, StringComparison.OrdinalIgnoreCase)))
+            if (!IsDirty(key))
                 _dirty.Add(key);
         }
 
