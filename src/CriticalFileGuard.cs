@@ -42,8 +42,7 @@ public sealed class CriticalFileGuard
         bool signOk = VerifyManifestSignature(manifestJson, manifestResp.signature);
         if (!signOk) throw new Exception("Подпись манифеста недействительна.");
 
-        // A different version or issue time means earlier per-session checks and cached hashes no
-        // longer apply.
+        // A different version or issue time means cached hashes no longer apply.
         if (!string.Equals(_lastManifestVersion, manifestResp.manifest.version, StringComparison.OrdinalIgnoreCase)
             || _lastManifestTicks != manifestResp.manifest.issuedUtcTicks)
         {
@@ -53,6 +52,8 @@ public sealed class CriticalFileGuard
             _lastManifestTicks = manifestResp.manifest.issuedUtcTicks;
         }
 
+        // A file may change after an earlier check, so every call checks each file again.
+        _verifiedFilesThisSession.Clear();
         foreach (var mf in manifestResp.manifest.files)
         {
             string relNorm = NormalizeRel(mf.path);

@@ -110,9 +110,10 @@ public static class SimpleIni
         string na = NormalizeVer(a);
         string nb = NormalizeVer(b);
 
-        // Numeric comparison only when both parse, so "1.10" is greater than "1.9"; otherwise
-        // ordinal text comparison ignoring case.
-        if (Version.TryParse(na, out var va) && Version.TryParse(nb, out var vb))
+        // Numeric comparison only when both parse, so "1.10" is greater than "1.9"; a single part
+        // such as "10" counts as "10.0". Otherwise ordinal text comparison ignoring case.
+        if (Version.TryParse(na.Contains('.') ? na : na + ".0", out var va)
+            && Version.TryParse(nb.Contains('.') ? nb : nb + ".0", out var vb))
             return va.CompareTo(vb);
 
         return string.Compare(na, nb, StringComparison.OrdinalIgnoreCase);

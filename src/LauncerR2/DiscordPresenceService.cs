@@ -119,6 +119,7 @@ namespace LauncerR2
 
                     var procs = Process.GetProcessesByName(_watchProcess!);
                     bool running = procs.Length > 0;
+                    foreach (var p in procs) p.Dispose();
 
                     // Both branches send the same presence, so the process check only makes the 2
                     // s resend depend on the client existing.

@@ -58,9 +58,13 @@ namespace LauncerR2
             merged.Add(dict);
 
             // debug
-            File.AppendAllText(
-                Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "lang_debug.txt"),
-                $"SetLanguage: {lang}  {DateTime.Now:HH:mm:ss}\n");
+            try
+            {
+                File.AppendAllText(
+                    Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "lang_debug.txt"),
+                    $"SetLanguage: {lang}  {DateTime.Now:HH:mm:ss}\n");
+            }
+            catch { /* ignore */ }
 
             if (save)
                 WriteIniLang(lang);

@@ -14,7 +14,7 @@ namespace Launcher
 {
     public partial class BossKillsWindow : Window
     {
-        private readonly HttpClient _http = new HttpClient();
+        private static readonly HttpClient _http = new HttpClient();
         private readonly string _activeLogin;
         private static string ApiBase => ServerSettings.ApiBase;
 
@@ -56,7 +56,15 @@ namespace Launcher
 
         private async void BtnRefresh_Click(object sender, RoutedEventArgs e)
         {
-            await RefreshBossesAsync();
+            try
+            {
+                await RefreshBossesAsync();
+            }
+            catch (Exception ex)
+            {
+                TxtStatus.Text = "Ошибка загрузки боссов";
+                MessageBox.Show(ex.Message);
+            }
         }
 
         private void BtnClose_Click(object sender, RoutedEventArgs e)
@@ -67,7 +75,15 @@ namespace Launcher
         private async void CbCharacters_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
             if (!IsLoaded) return;
-            await RefreshBossesAsync();
+            try
+            {
+                await RefreshBossesAsync();
+            }
+            catch (Exception ex)
+            {
+                TxtStatus.Text = "Ошибка загрузки боссов";
+                MessageBox.Show(ex.Message);
+            }
         }
 
         private void CbCharacters_PreviewMouseWheel(object sender, MouseWheelEventArgs e)

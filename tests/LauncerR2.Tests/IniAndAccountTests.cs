@@ -35,6 +35,7 @@ public class SimpleIniTests
 
     [Theory]
     [InlineData("1.10", "1.9", 1)]          // numeric: 10 > 9
+    [InlineData("10", "9", 1)]              // one part: numeric too
     [InlineData("2.0 beta\r\nx", "2.0", 0)] // only the first token of the first line counts
     [InlineData("abc", "ABD", -1)]          // text, ignoring case
     [InlineData("1.9", "1.x", -1)]          // one side does not parse: text

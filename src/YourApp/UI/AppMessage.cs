@@ -1,3 +1,4 @@
+using System.Linq;
 using System.Windows;
 
 namespace YourApp.UI
@@ -40,10 +41,11 @@ namespace YourApp.UI
 
         private static Window? GetOwner()
         {
-            // Windows[0] is the first-opened window still open, which may be a different window
-            // than MainWindow.
+            // The active window, such as an open modal dialog, owns the box; a hidden or never-shown
+            // window can't be an owner.
             if (Application.Current?.Windows.Count > 0)
-                return Application.Current?.Windows[0] ?? Application.Current?.MainWindow;
+                return Application.Current.Windows.OfType<Window>().FirstOrDefault(w => w.IsActive)
+                    ?? (Application.Current.MainWindow is { IsVisible: true } main ? main : null);
 
             return Application.Current?.MainWindow;
         }
