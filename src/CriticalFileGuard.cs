@@ -58,11 +58,7 @@ public sealed class CriticalFileGuard
         {
             string relNorm = NormalizeRel(mf.path);
             string localFull = Path.Combine(_gameRoot, relNorm);
-            bool isClientExe = relNorm.Equals("R2Client.exe", StringComparison.OrdinalIgnoreCase);
 
-            // The same skip follows on the next line for every file, so this one adds no case of
-            // its own.
-            if (isClientExe && _verifiedFilesThisSession.Contains(relNorm)) continue;
             if (_verifiedFilesThisSession.Contains(relNorm)) continue;
 
             // A file counts as good only when both size and SHA-256 match; a missing file counts
@@ -132,7 +128,7 @@ public sealed class CriticalFileGuard
             // A cached hash comes from a verified file; anything else is hashed from disk now,
             // which throws if the file is missing.
             if (_cachedShaByPath.TryGetValue(relNorm, out var cachedSha) && !string.IsNullOrWhiteSpace(cachedSha))
-                sha = cachedSha!;
+                sha = cachedSha;
             else
             {
                 sha = ComputeSha256(localFull);
