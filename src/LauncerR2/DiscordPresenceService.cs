@@ -118,19 +118,10 @@ namespace LauncerR2
                     if (_client == null) return;
 
                     var procs = Process.GetProcessesByName(_watchProcess!);
-                    bool running = procs.Length > 0;
                     foreach (var p in procs) p.Dispose();
 
-                    // Both branches send the same presence, so the process check only makes the 2
-                    // s resend depend on the client existing.
-                    if (running)
-                    {
-                        SafeSetPresence(_lastDetails, _lastState);
-                    }
-                    else
-                    {
-                        SafeSetPresence(_lastDetails, _lastState);
-                    }
+                    // The presence is sent again every 2 s, whether the game runs or not.
+                    SafeSetPresence(_lastDetails, _lastState);
                 }
                 catch { }
             }, null, 0, 2000);
