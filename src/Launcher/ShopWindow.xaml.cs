@@ -30,7 +30,7 @@ public partial class ShopWindow : Window
         public int Chaos { get; set; }
 
         public override string ToString()
-            => $"{Name}  ({FormatNumberStatic(Chaos)} CP)";
+            => $"{Name}  ({FormatNumber(Chaos)} CP)";
     }
 
     private string _activeLogin = "";
@@ -353,6 +353,4 @@ public partial class ShopWindow : Window
             s = s.Insert(i, " ");
         return s;
     }
-
-    private static string FormatNumberStatic(int value) => FormatNumber(value);
 }
