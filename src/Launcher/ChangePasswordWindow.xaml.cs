@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Net.Http;
 using System.Threading.Tasks;
 using System.Windows;
@@ -86,9 +87,9 @@ namespace Launcher
 
                 var form = new FormUrlEncodedContent(new[]
                 {
-                    new System.Collections.Generic.KeyValuePair<string,string>("login", login),
-                    new System.Collections.Generic.KeyValuePair<string,string>("old", oldPass),
-                    new System.Collections.Generic.KeyValuePair<string,string>("new", newPass)
+                    new KeyValuePair<string,string>("login", login),
+                    new KeyValuePair<string,string>("old", oldPass),
+                    new KeyValuePair<string,string>("new", newPass)
                 });
 
                 var resp = await _http.PostAsync(url, form);
