@@ -46,7 +46,6 @@ public sealed class CriticalFileGuard
         if (!string.Equals(_lastManifestVersion, manifestResp.manifest.version, StringComparison.OrdinalIgnoreCase)
             || _lastManifestTicks != manifestResp.manifest.issuedUtcTicks)
         {
-            _verifiedFilesThisSession.Clear();
             _cachedShaByPath.Clear();
             _lastManifestVersion = manifestResp.manifest.version ?? "";
             _lastManifestTicks = manifestResp.manifest.issuedUtcTicks;
